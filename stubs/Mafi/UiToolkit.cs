@@ -60,19 +60,13 @@ namespace Mafi.Unity.UiToolkit.Component
         public static T AbsolutePosition<T>(this T component, Px right, Px top) where T : UiComponent => component;
         public static T AlignSelfEnd<T>(this T component) where T : UiComponent => component;
         public static T MarginTop<T>(this T component, Px margin) where T : UiComponent => component;
-        public static Px pt(this int value) => new Px(value);
+        public static Px pt(this int value) => new Px();
     }
 
+    /// <summary>A length for layout, which the stand-in does not do.</summary>
     public readonly struct Px
     {
-        private readonly float m_value;
-
-        public Px(float value)
-        {
-            this.m_value = value;
-        }
-
-        public static explicit operator Px(int value) => new Px(value);
+        public static explicit operator Px(int value) => new Px();
     }
 
     public class Column : UiComponent { }
