@@ -137,8 +137,8 @@ namespace ModConfigEditor {
                             new Type[] { typeof(IModUiContext), typeof(ModManifest), typeof(string) });
                         if (constructor == null) { Log.Error("[ModConfigEditor] 无法找到 ModConfigWindow 构造函数"); return; }
 
-                        // 使用 Manifest 而不是 modId 参数
-                        var windowInstance = (Window)constructor.Invoke(new object[] { modContext, manifest, configPath });
+                        // 传入 Manifest 和 modId
+                        var windowInstance = (Window)constructor.Invoke(new object[] { modContext, manifest, modId });
                         windowInstance.OpenIn(parentWindow);
                     }
                     catch (Exception ex2) { Log.Error("[ModConfigEditor] 打开配置窗口失败: " + ex2.Message); }

@@ -52,7 +52,7 @@ namespace Mafi.Unity.Ui.Mods
 
         /// <summary>
         /// Body, then a Panel, then Panel.Body, whose first child lists one field per parameter of the
-        /// mod's overrides. The mod is taken from the manifest; the last argument is not used.
+        /// mod's overrides, which are looked up under the modId argument.
         /// </summary>
         private sealed class ModConfigWindow : Window
         {
@@ -62,7 +62,7 @@ namespace Mafi.Unity.Ui.Mods
                 this.Body.Add(panel);
                 var list = new Column();
                 panel.Body.Add(list);
-                if (!modContext.ModConfigOverrides.TryGetValue(modManifest.Id, out ModJsonConfig config))
+                if (!modContext.ModConfigOverrides.TryGetValue(modId, out ModJsonConfig config))
                 {
                     return;
                 }
