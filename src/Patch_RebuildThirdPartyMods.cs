@@ -53,10 +53,10 @@ namespace ModConfigEditor {
                     string modId = kvp.Key;
                     ModTile modTile = kvp.Value;
 
-                    // 方案1：启用已有的按钮
+                    // 启用已有的按钮
                     if (EnableExistingButtons(modTile)) enabled++;
 
-                    // 方案2：总是添加额外按钮（确保有可用的配置入口）
+                    // 总是添加额外按钮（确保有可用的配置入口）
                     AddExtraConfigButton(modTile, modContext, modId);
                 }
                 Log.Info($"[ModConfigEditor] Postfix 完成: 启用 {enabled} 个现有按钮, 处理 {tiles.Count} 个 ModTile");
