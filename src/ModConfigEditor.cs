@@ -73,8 +73,7 @@ namespace ModConfigEditor
             try
             {
                 // 获取内部类的构造函数
-                var modTileType = typeof(ModTile);
-                var windowType = AccessTools.Inner(modTileType, "ModConfigWindow");
+                var windowType = AccessTools.Inner(typeof(ModTile), "ModConfigWindow");
                 
                 if (windowType == null)
                 {
@@ -149,7 +148,7 @@ namespace ModConfigEditor
                 // place.
                 this.m_harmony?.UnpatchAll(this.m_harmony.Id);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Error($"[ModConfigEditor] 卸载补丁失败: {ex.Message}");
             }
