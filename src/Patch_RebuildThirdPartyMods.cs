@@ -141,7 +141,7 @@ namespace ModConfigEditor {
                         var windowInstance = (Window)constructor.Invoke(new object[] { modContext, manifest, modId });
                         windowInstance.OpenIn(parentWindow);
                     }
-                    catch (Exception ex2) { Log.Error("[ModConfigEditor] 打开配置窗口失败: " + ex2.Message); }
+                    catch (Exception ex) { Log.Error("[ModConfigEditor] 打开配置窗口失败: " + ex.Message); }
                 });
 
             // 将按钮添加到 ModTile 本身
