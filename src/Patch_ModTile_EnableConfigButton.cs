@@ -27,7 +27,7 @@ namespace ModConfigEditor
                 typeof(Mafi.Unity.UiToolkit.Library.Window),
                 typeof(Mafi.Unity.UiStatic.Hub.TextureCache),
                 typeof(string),
-                typeof(Mafi.VersionSlim),
+                typeof(VersionSlim),
                 typeof(bool)
             });
             if (method == null)

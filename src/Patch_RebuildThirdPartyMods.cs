@@ -251,7 +251,7 @@ namespace ModConfigEditor {
             foreach (var kvp in allOverrides)
             {
                 string modId = kvp.Key;
-                Mafi.Core.Mods.ModJsonConfig jsonConfig = kvp.Value;
+                ModJsonConfig jsonConfig = kvp.Value;
                 
                 // 使用映射表获取路径
                 if (!Patch_RebuildThirdPartyMods.ModConfigPaths.TryGetValue(modId, out string configPath))
@@ -282,7 +282,7 @@ namespace ModConfigEditor {
                     var jsonObj = Newtonsoft.Json.Linq.JObject.Parse(jsonContent);
                     int paramCount = 0;
 
-                    foreach (Mafi.Core.Mods.ModJsonConfigParam param in jsonConfig.Parameters.Values)
+                    foreach (ModJsonConfigParam param in jsonConfig.Parameters.Values)
                     {
                         if (jsonObj.TryGetValue(param.Name, out var paramToken) && paramToken is Newtonsoft.Json.Linq.JObject paramObj)
                         {
